@@ -109,7 +109,7 @@ internal static class Diagnostics
         return "L900";
     }
 
-    internal static JsonObject Create(string action, string phase, JsonNode? config, JsonNode? channel, Exception? error = null, JsonNode? result = null)
+    internal static JsonObject Create(string action, string phase, JsonNode? config = null, JsonNode? channel = null, Exception? error = null, JsonNode? result = null)
     {
         Trust.DownloadFailure242? download = error as Trust.DownloadFailure242;
         JsonObject? network = (error as WorkerFailure)?.Network;

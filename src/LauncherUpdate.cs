@@ -33,6 +33,26 @@ public static partial class LauncherUpdate
 		}
 		File.Move(temp,path,true);
 	}
+	/// <summary>
+	/// Copies the source to a unique temp file beside the target, then moves it over the target, so
+	/// readers see either the old or the whole new file. The source stays for a later rollback.
+	/// </summary>
+	static void Replace(string source,string target)
+	{
+		Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+		var temp=target+"."+Guid.NewGuid().ToString("N");
+		try
+		{
+			using(var input=File.OpenRead(source))
+			using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None))
+			{
+				input.CopyTo(output);
+				output.Flush(true);
+			}
+			File.Move(temp,target,true);
+		}
+		finally{if(File.Exists(temp))File.Delete(temp);}
+	}
 	public static bool Pending(string root)
 	{
 		var pending=File.Exists(State(root));
@@ -484,7 +504,7 @@ public static partial class LauncherUpdate
 		var identity=Trust.Hex(Encoding.UTF8.GetBytes((root+Path.DirectorySeparatorChar).ToUpperInvariant()));
 		using var mutex=new Mutex(true,@"Local\ZENNEVIK.Launcher."+identity,out var owned);
 		if(!owned)throw new IOException("BUSY");
-		using var lockStream=RootFallback.Guard(root);RefuseGame();
+		using var lockStream=RootFallback133.Guard(root);RefuseGame();
 		// Falls back to the legacy name only when no branded launcher exists.
 		var entry=File.Exists(Trust.Safe(root,BrandedEntry))?BrandedEntry:LegacyEntry;
 		// Recovery reloads the journal from the state file and recomputes the entry afterwards,
