@@ -121,7 +121,7 @@ internal static class Diagnostics
             ["utc"] = DateTimeOffset.UtcNow.ToString("O"),
             ["code"] = error is null ? "OK" : Code(error),
             ["action"] = action is "update" or "repair" or "play" or "startup" or "recover" ? action : "unknown",
-            ["phase"] = phase is "preflight" or "bootstrap" or "launcher_update" or "signature" or "manifest" or "channel" or "game_update" or "permission" or "registration" or "complete" or "launch" ? phase : "unknown",
+            ["phase"] = phase is "preflight" or "bootstrap" or "launcher_update" or "signature" or "manifest" or "channel" or "game_update" or "permission" or "registration" or "complete" or "launch" or "game_runtime" ? phase : "unknown",
             ["launcher_version"] = Version(Field(config, "version")),
             ["plan_sha256"] = Hash(Field(config, "plan_sha256")),
             ["sequence"] = Number(Field(channel, "sequence")),

@@ -92,6 +92,25 @@ public class EngineJobTests(PatchServer server)
     }
 
     [Fact]
+    public void AFailedRunIsSavedAtItsStageWithLocalPathsRedacted()
+    {
+        server.Publish(1, "2.0.0", Game("2.0.0"));
+        string install = PatchServer.Install();
+        // A folder where a bundled runtime file belongs makes the runtime stage fail.
+        Directory.CreateDirectory(Path.Combine(install, "msvcp140.dll"));
+        using var engine = PatchServer.Engine(install);
+        var error = Fails(engine, "update");
+        string diagnostics = Path.Combine(install, ".zennevik-launcher", "diagnostics");
+        var report = JsonNode.Parse(File.ReadAllBytes(Path.Combine(diagnostics, "last-error.json")))!;
+        Assert.Equal("game_runtime", (string?)report["phase"]);
+        Assert.Equal(Diagnostics.Code(error), (string?)report["code"]);
+        string local = File.ReadAllText(Path.Combine(diagnostics, "last-error.local.txt"));
+        Assert.Contains("<local>", local);
+        Assert.DoesNotContain(install, local);
+        Assert.DoesNotContain(install, engine.LastReport);
+    }
+
+    [Fact]
     public void SettingsStartsOnlyThePinnedTool()
     {
         string install = PatchServer.Install();
