@@ -71,8 +71,8 @@ internal static class DeepStartup171
                 // A failed write leaves no partial dump behind; its Win32 error is recorded.
                 if (!written) { File.Delete(path); dumps.Add(new JsonObject { ["file"] = name, ["status"] = "failed", ["winerror"] = error }); break; }
                 dumps.Add(new JsonObject { ["file"] = name, ["status"] = "written", ["bytes"] = new FileInfo(path).Length });
+                if (i == 1) summary["status"] = "collected";
             }
-            if (dumps.Count == 2) summary["status"] = "collected";
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or Win32Exception)
         {
@@ -81,7 +81,7 @@ internal static class DeepStartup171
         summary["dumps"] = dumps;
         // The folder is handed back only when a dump was written there.
         bool any = dumps.Any(d => (string?)d!["status"] == "written");
-        if (!any && folder is not null) try { Directory.Delete(folder, true); } catch (IOException) { }
+        if (!any && folder is not null) try { Directory.Delete(folder); } catch (IOException) { }
         return new Result(summary, any ? folder : null);
     }
 

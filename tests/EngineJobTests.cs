@@ -59,7 +59,8 @@ public class EngineJobTests(PatchServer server)
         Assert.Contains((string?)result["status"], new[] { "up_to_date", "committed" });
         int pid = (int)result["process_id"]!;
         Assert.True(pid > 0);
-        var last = JsonNode.Parse(engine.LastPlayReport171()[engine.LastPlayReport171().IndexOf('{')..])!;
+        string shared = engine.LastPlayReport171();
+        var last = JsonNode.Parse(shared[shared.IndexOf('{')..])!;
         Assert.Equal(pid, (int?)last["pid"]);
         Assert.Equal("spawn_reported", (string?)last["status"]);
         Assert.Equal("OK", (string?)last["code"]);
