@@ -67,7 +67,7 @@ public class EngineJobTests(PatchServer server)
     }
 
     [Fact]
-    public async Task RunsRefuseMaintenanceDowngradesAndBadSignatures()
+    public async Task RunsRefuseMaintenanceDowngradesBadSignaturesAndStrayBootstrapFiles()
     {
         string install = PatchServer.Install();
         using var engine = PatchServer.Engine(install);
@@ -90,6 +90,9 @@ public class EngineJobTests(PatchServer server)
         // The problem report carries the failed run's code.
         string report = await engine.CaptureReport171();
         Assert.Equal("L301", (string?)JsonNode.Parse(report[report.IndexOf('{')..])!["code"]);
+        // A file under tools/ that the bundled plan does not list fails the bootstrap check.
+        File.WriteAllText(Path.Combine(install, ".zennevik-launcher", "tools", "extra.py"), "");
+        Assert.Equal("L303", Diagnostics.Code(Fails(engine, "update")));
     }
 
     [Fact]
