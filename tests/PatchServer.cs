@@ -66,9 +66,7 @@ public sealed class PatchServer : IDisposable
 
     internal static Engine Engine(string install) => new(install, null!, Http(), Certificate);
 
-    static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
-
-    internal static JsonObject Row(string path, byte[] bytes) => new() { ["path"] = path, ["size"] = bytes.Length, ["sha256"] = Hash(bytes) };
+    internal static JsonObject Row(string path, byte[] bytes) => new() { ["path"] = path, ["size"] = bytes.Length, ["sha256"] = Trust.Hex(bytes) };
 
     /// <summary>Writes a manifest and its payload under releases/; returns (base_url, manifest_sha256).</summary>
     internal (string BaseUrl, string ManifestSha256) Release(JsonObject manifest, IReadOnlyDictionary<string, byte[]> payload)
@@ -83,7 +81,7 @@ public sealed class PatchServer : IDisposable
         }
         byte[] raw = Encoding.UTF8.GetBytes(manifest.ToJsonString());
         File.WriteAllBytes(Path.Combine(Folder, id, "manifest.json"), raw);
-        return (Origin + "/" + id, Hash(raw));
+        return (Origin + "/" + id, Trust.Hex(raw));
     }
 
     /// <summary>
@@ -105,7 +103,7 @@ public sealed class PatchServer : IDisposable
         byte[] raw = Encoding.UTF8.GetBytes(channel.ToJsonString());
         File.WriteAllBytes(Path.Combine(Folder, "channel.json"), raw);
         Directory.CreateDirectory(Path.Combine(Folder, "signatures"));
-        File.WriteAllBytes(Path.Combine(Folder, "signatures", Hash(raw) + ".json"), Sign(raw, signed ?? raw));
+        File.WriteAllBytes(Path.Combine(Folder, "signatures", Trust.Hex(raw) + ".json"), Sign(raw, signed ?? raw));
         return raw;
     }
 
@@ -117,7 +115,7 @@ public sealed class PatchServer : IDisposable
         byte[] message = Encoding.ASCII.GetBytes("ZENNEVIK/channel/v1\n").Concat(signed).ToArray();
         return Encoding.UTF8.GetBytes(new JsonObject
         {
-            ["schema"] = 1, ["algorithm"] = "rsa-pss-sha256", ["key_id"] = Hash(rsa.ExportSubjectPublicKeyInfo()), ["channel_sha256"] = Hash(raw),
+            ["schema"] = 1, ["algorithm"] = "rsa-pss-sha256", ["key_id"] = Trust.Hex(rsa.ExportSubjectPublicKeyInfo()), ["channel_sha256"] = Trust.Hex(raw),
             ["signature"] = Convert.ToBase64String(rsa.SignData(message, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
         }.ToJsonString());
     }
