@@ -319,7 +319,7 @@ internal static class AdvancedStartup171 {
                 if (first["cpu_total_ms"] is JsonValue a && a.TryGetValue<double>(out var firstMs) && second["cpu_total_ms"] is JsonValue b && b.TryGetValue<double>(out var secondMs)) result["cpu_delta_ms"] = Math.Max(0, secondMs - firstMs);
                 result["status"] = Classification(second); result["threads"] = target.Threads();
             }
-        } catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception) {
+        } catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception) {
             result["status"] = "not_collected"; result["reason"] = error is UnauthorizedAccessException ? "access_denied" : "process_query_unavailable";
         }
 

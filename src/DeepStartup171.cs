@@ -74,7 +74,7 @@ internal static class DeepStartup171
                 if (i == 1) summary["status"] = "collected";
             }
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or Win32Exception)
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException or Win32Exception)
         {
             summary["status"] = "not_collected"; summary["reason"] = error is UnauthorizedAccessException ? "access_denied" : "process_query_unavailable";
         }

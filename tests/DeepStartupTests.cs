@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Text.Json.Nodes;
+using Microsoft.Win32.SafeHandles;
 
 namespace ZENNEVIK.Launcher.Tests;
 
@@ -39,5 +41,18 @@ public class DeepStartupTests
             Assert.Contains("\"status\": \"not_collected\"", DeepStartup171.Share(result.Summary));
         }
         Assert.Empty(Directory.EnumerateFileSystemEntries(root));
+    }
+
+    [Fact]
+    public async Task AnOversizedGameFileEndsTheAdvancedCaptureAsNotCollected()
+    {
+        string client = Directory.CreateTempSubdirectory().FullName;
+        using (var game = File.Create(Path.Combine(client, "ELREFEN RO.exe"))) game.SetLength(64 * 1048576L + 1);
+        var result = await AdvancedStartup171.Capture(client, Attempt(), Channel("2.0.0"), Pin,
+            (string _, int _, long _, out string status, out int? error) => { status = "matched"; error = null; return new(Process.GetCurrentProcess(), new SafeProcessHandle()); },
+            () => Task.FromResult(new JsonObject { ["status"] = "read" }), Launcher());
+        Assert.Equal("not_collected", (string?)result["status"]);
+        Assert.Equal("read", (string?)result["events"]?["status"]);
+        Directory.Delete(client, true);
     }
 }
