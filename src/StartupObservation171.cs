@@ -134,7 +134,7 @@ internal static class StartupObservation171
             var p = Process.GetProcessById(pid); reason = "pid_image_and_creation_match";
             return new PinnedAttempt(p, h);
         }
-        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException) { h.Dispose(); reason = "process_unavailable"; return null; }
+        catch (Exception ex) when (ex is Win32Exception or ArgumentException or InvalidOperationException or IOException) { h.Dispose(); reason = "process_unavailable"; return null; }
     }
     /// <summary>
     /// Takes one before sample and one after sample, 500 ms apart, for each running client process
