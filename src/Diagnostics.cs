@@ -43,7 +43,7 @@ internal static class Diagnostics
         // dropped.
         foreach (JsonNode? candidate in candidates)
             if (Uri.TryCreate(Field(candidate, "base_url")?.ToString(), UriKind.Absolute, out Uri? url) && url.Scheme == Uri.UriSchemeHttps && url.Host == "patch.game.example" && url.Port == 443 && url.UserInfo == "" && url.Query == "" && url.Fragment == "") {
-                string prefix = Uri.UnescapeDataString(url.AbsolutePath).Trim('/') + "/";
+                string prefix = (Uri.UnescapeDataString(url.AbsolutePath).Trim('/') + "/").TrimStart('/');
                 _ = paths.Add(prefix + "manifest.json");
                 foreach (string path in expected) _ = paths.Add(prefix + "payload/" + path);
             }
