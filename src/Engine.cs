@@ -61,6 +61,7 @@ public sealed class Engine : IDisposable
         string? attemptId = action == "play" ? Guid.NewGuid().ToString("N") : null;
         if (attemptId is not null)
         {
+            launchedPid171 = null;
             var begin = new JsonObject
             {
                 ["attempt_id"] = attemptId,
