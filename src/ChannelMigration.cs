@@ -90,7 +90,7 @@ sealed class ChannelSignatureCache
         if (last is { } p && p.Url == channelUrl && p.PublicKey == publicKey && p.KeyId == keyId &&
             raw.AsSpan().SequenceEqual(p.Raw)) return p.Signature.ToArray();
         var origin = new Uri(channelUrl).GetLeftPart(UriPartial.Authority);
-        // The signature file is looked up by the hex of the raw bytes, on the channel's own
+        // The signature file is looked up by the SHA-256 hex of the raw bytes, on the channel's own
         // origin, with a 16 KiB cap.
         var sig = await Trust.Get(http, origin + "/signatures/" + Trust.Hex(raw) +
             ".json", 16 * 1024);
