@@ -24,7 +24,7 @@ public partial class App : System.Windows.Application
                 // In the "game-subdir" layout the game lives under a Game folder beside the
                 // launcher. In any other layout it lives in the launcher folder itself.
                 var root = LauncherUpdate.Layout(config) == "game-subdir" ? Trust.Safe(launcher, "Game") : launcher;
-                await PlayHistory171.Observe(launcher, root, e.Args[1], (string)config["version"]!);
+                await PlayHistory.Observe(launcher, root, e.Args[1], (string)config["version"]!);
             }
             catch {}
             // Diagnosis failures are swallowed, so this mode always exits without showing any

@@ -100,7 +100,7 @@ internal static class Diagnostics
         if (message.Contains("MAINTENANCE", StringComparison.OrdinalIgnoreCase)) return "L401";
         // Checked before L501 so download failures and broken response streams keep their own code
         // and are not merged into general request errors.
-        if (error is Trust.DownloadFailure242 or HttpIOException) return "L503";
+        if (error is Trust.DownloadFailure or HttpIOException) return "L503";
         if (error is HttpRequestException || kind is "URLError" or "HTTPError") return "L501";
         // OperationCanceledException covers HttpClient timeouts as well as real cancellation, so
         // both report L502.
@@ -111,7 +111,7 @@ internal static class Diagnostics
 
     internal static JsonObject Create(string action, string phase, JsonNode? config = null, JsonNode? channel = null, Exception? error = null, JsonNode? result = null)
     {
-        Trust.DownloadFailure242? download = error as Trust.DownloadFailure242;
+        Trust.DownloadFailure? download = error as Trust.DownloadFailure;
         JsonObject? network = (error as WorkerFailure)?.Network;
         JsonObject? osDetail = (error as WorkerFailure)?.OperatingSystem;
         JsonObject report = new()

@@ -15,14 +15,14 @@ public sealed class Engine : IDisposable
     public readonly string Client;
     public readonly string LauncherRoot;
     public readonly JsonNode Config;
-    private JsonNode? trustedDiagnosticChannel171;
-    private string? trustedDiagnosticGame171;
-    private JsonObject? trustedDiagnosticLauncher171;
-    private int advancedCollecting171;
-    private int deepCollecting171;
-    private JsonObject? diagnostic171;
-    private int? launchedPid171;
-    private int collecting171;
+    private JsonNode? trustedDiagnosticChannel;
+    private string? trustedDiagnosticGame;
+    private JsonObject? trustedDiagnosticLauncher;
+    private int advancedCollecting;
+    private int deepCollecting;
+    private JsonObject? lastDiagnostic;
+    private int? launchedPid;
+    private int collecting;
 
     private readonly HttpClient http;
     private readonly string? fixtureCa;
@@ -32,7 +32,7 @@ public sealed class Engine : IDisposable
         error.Message.Contains("REPAIR_SOURCE_MISSING", StringComparison.Ordinal);
     public bool Busy { get; private set; }
     public bool CanPlay { get; private set; }
-    internal bool DeepBusy171 => Volatile.Read(ref deepCollecting171) != 0;
+    internal bool DeepBusy => Volatile.Read(ref deepCollecting) != 0;
     public string LastReport { get; private set; } = "尚未檢查";
     public event Action<string, bool>? Progress;
     public event Action<JsonNode>? Channel;
@@ -57,11 +57,11 @@ public sealed class Engine : IDisposable
 
     public async Task<JsonNode> Run(string action)
     {
-        if (Busy || DeepBusy171) throw new InvalidOperationException("BUSY");
+        if (Busy || DeepBusy) throw new InvalidOperationException("BUSY");
         string? attemptId = action == "play" ? Guid.NewGuid().ToString("N") : null;
         if (attemptId is not null)
         {
-            launchedPid171 = null;
+            launchedPid = null;
             var begin = new JsonObject
             {
                 ["attempt_id"] = attemptId,
@@ -71,11 +71,11 @@ public sealed class Engine : IDisposable
                 ["status"] = "requested",
                 ["code"] = "unknown"
             };
-            PlayHistory171.Begin(LauncherRoot, begin);
+            PlayHistory.Begin(LauncherRoot, begin);
         }
         // Read-only mode applies when the game is already running during update or play. The
         // launch is then verified without touching files, and the update is not applied.
-        bool readOnly = action is "update" or "play" && ReadOnlyGame172.GameRunning();
+        bool readOnly = action is "update" or "play" && ReadOnlyGame.GameRunning();
         // An interrupted repair takes priority over a plain update, but never while the game is
         // running.
         if (action == "update" && !readOnly && LauncherUpdate.ResumeRepair(LauncherRoot)) action = "repair";
@@ -89,7 +89,7 @@ public sealed class Engine : IDisposable
         JsonNode? plan = null;
         try
         {
-            if (readOnly) ReadOnlyGame172.NoPendingWrites(LauncherRoot, Client, Config);
+            if (readOnly) ReadOnlyGame.NoPendingWrites(LauncherRoot, Client, Config);
             if (action == "repair" || (action == "update" && !readOnly)) { Progress?.Invoke("更新前請先正常退出遊戲；更新完成後再按「開始遊戲」。", true); LauncherUpdate.RefuseGame(); }
             stage = "permission";
             string root = Trust.Safe(Client, ".zennevik-launcher");
@@ -102,7 +102,7 @@ public sealed class Engine : IDisposable
                 using (FileStream created = File.Open(probe, FileMode.CreateNew, FileAccess.Write)) { }
                 File.Delete(probe);
             }
-            if (!readOnly && LauncherUpdate.Layout(Config) == "game-subdir") await Task.Run(() => RootFallback133.Ensure(LauncherRoot));
+            if (!readOnly && LauncherUpdate.Layout(Config) == "game-subdir") await Task.Run(() => RootFallback.Ensure(LauncherRoot));
             Progress?.Invoke("正在檢查啟動器…", true);
             stage = "bootstrap";
             if (!reusable)
@@ -170,7 +170,7 @@ public sealed class Engine : IDisposable
             // with SIGNATURE instead of being trusted.
             if (Trust.Hex(bytes) != manifestPin) throw new InvalidDataException("SIGNATURE");
             stage = "launcher_update";
-            if (readOnly) ReadOnlyGame172.SameLauncher(releases, Config);
+            if (readOnly) ReadOnlyGame.SameLauncher(releases, Config);
             // The launcher self-update runs before the manifest compatibility checks. A newer
             // launcher can then handle a release this one would reject, and a restart result ends
             // the run here.
@@ -204,13 +204,13 @@ public sealed class Engine : IDisposable
             // Exact signed Channel bytes and their bundled baseline are the
             // authority for process-name filtering. Never infer current ELREFEN RO
             // identity from ELREFEN RO.exe on disk; that permits renamed/stale EXE spoofing.
-            trustedDiagnosticChannel171 = releases.DeepClone();
-            trustedDiagnosticGame171 = (string?)gameManifest["requires"]?["ELREFEN RO.exe"];
+            trustedDiagnosticChannel = releases.DeepClone();
+            trustedDiagnosticGame = (string?)gameManifest["requires"]?["ELREFEN RO.exe"];
             // A files entry for the EXE overrides the requires pin. With neither present the pin
             // is null.
             foreach (JsonNode? record in gameManifest["files"]!.AsArray())
-                if ((string?)record?["path"] == "ELREFEN RO.exe") trustedDiagnosticGame171 = (string?)record?["sha256"];
-            trustedDiagnosticLauncher171 = new JsonObject
+                if ((string?)record?["path"] == "ELREFEN RO.exe") trustedDiagnosticGame = (string?)record?["sha256"];
+            trustedDiagnosticLauncher = new JsonObject
             {
                 ["version"] = Config["version"]?.DeepClone(),
                 ["plan_sha256"] = Config["plan_sha256"]?.DeepClone(),
@@ -226,10 +226,10 @@ public sealed class Engine : IDisposable
             // The stage is set just before the runtime check, so a runtime failure is reported as
             // game_runtime.
             stage = "game_runtime";
-            await Task.Run(() => GameRuntime.Ensure(Client, readOnly ? ReadOnlyGame172.RefuseWrite : null));
+            await Task.Run(() => GameRuntime.Ensure(Client, readOnly ? ReadOnlyGame.RefuseWrite : null));
             stage = action == "play" ? "launch" : "game_update";
             if (attemptId is not null)
-                PlayHistory171.Update(LauncherRoot, attemptId, p => {
+                PlayHistory.Update(LauncherRoot, attemptId, p => {
                     p["published_manifest_sha256"] = manifestPin; p["sequence"] = sequence;
                     p["game_version"] = release["version"]?.DeepClone();
                     p["expected_game_sha256"] = gameManifest["requires"]?["ELREFEN RO.exe"]?.DeepClone();
@@ -239,7 +239,7 @@ public sealed class Engine : IDisposable
                 });
             JsonNode result = await Worker(root, action, channel, gameManifest, readOnly, attemptId);
             // The pid is kept only for play and is later used to observe that process's startup.
-            if (action == "play") launchedPid171 = (int?)result["process_id"];
+            if (action == "play") launchedPid = (int?)result["process_id"];
             if (action == "repair") LauncherUpdate.CompleteRepair(LauncherRoot);
             result["bootstrap_reused"] = reusable;
             // The count adds one for patcher-plan.json, which is hashed alongside the bootstrap
@@ -251,10 +251,10 @@ public sealed class Engine : IDisposable
             if (attemptId is not null)
             {
                 diagnostic["attempt_id"] = attemptId;
-                PlayHistory171.Finish(LauncherRoot, attemptId, diagnostic);
+                PlayHistory.Finish(LauncherRoot, attemptId, diagnostic);
             }
             diagnostic["read_only_ready"] = result["read_only_ready"]?.DeepClone();
-            this.diagnostic171 = diagnostic;
+            lastDiagnostic = diagnostic;
             Diagnostics.AddInstalled(diagnostic, Client);
             LastReport = Diagnostics.Share(diagnostic, null);
             Diagnostics.Save(LauncherRoot, diagnostic);
@@ -290,9 +290,9 @@ public sealed class Engine : IDisposable
             if (attemptId is not null)
             {
                 diagnostic["attempt_id"] = attemptId;
-                PlayHistory171.Finish(LauncherRoot, attemptId, diagnostic);
+                PlayHistory.Finish(LauncherRoot, attemptId, diagnostic);
             }
-            this.diagnostic171 = diagnostic;
+            lastDiagnostic = diagnostic;
             Diagnostics.AddInstalled(diagnostic, Client);
             LastReport = Diagnostics.Share(diagnostic, error);
             Diagnostics.Save(LauncherRoot, diagnostic, error);
@@ -307,77 +307,77 @@ public sealed class Engine : IDisposable
         }
     }
 
-    private async Task<JsonObject> Observe171(int? pid)
+    private async Task<JsonObject> Observe(int? pid)
     {
-        try { return await Task.Run(() => StartupObservation171.Capture(Client, pid)); }
+        try { return await Task.Run(() => StartupObservation.Capture(Client, pid)); }
         catch
         {
             return new JsonObject { ["root_cause"] = "unknown", ["status"] = "observation_unavailable", ["gameplay_verified"] = false };
         }
     }
 
-    internal async Task<string> CaptureReport171()
+    internal async Task<string> CaptureReport()
     {
         // Only one capture runs at a time. A concurrent call returns the previous report instead
         // of waiting.
-        if (Interlocked.Exchange(ref collecting171, 1) != 0) return LastReport;
+        if (Interlocked.Exchange(ref collecting, 1) != 0) return LastReport;
         try
         {
-            var report = diagnostic171?.DeepClone() as JsonObject
+            var report = lastDiagnostic?.DeepClone() as JsonObject
                 ?? Diagnostics.Create("startup", "preflight", Config);
             // The pid is passed only when the saved report came from a play action, so a pid from
             // an older attempt is not observed under another action.
-            report["startup_observation"] = await Observe171((string?)report["action"] == "play" ? launchedPid171 : null);
+            report["startup_observation"] = await Observe((string?)report["action"] == "play" ? launchedPid : null);
             Diagnostics.AddInstalled(report, Client);
             LastReport = Diagnostics.Share(report);
             Diagnostics.Save(LauncherRoot, report);
             return LastReport;
         }
-        finally { Volatile.Write(ref collecting171, 0); }
+        finally { Volatile.Write(ref collecting, 0); }
     }
 
-    internal async Task<DeepStartup171.Result> DeepPlayReport171()
+    internal async Task<DeepStartup.Result> DeepPlayReport()
     {
         // Deep collection cannot overlap a run. The flag also blocks Run and Settings through
-        // DeepBusy171.
-        if (Busy || Interlocked.Exchange(ref deepCollecting171, 1) != 0) throw new InvalidOperationException("BUSY");
+        // DeepBusy.
+        if (Busy || Interlocked.Exchange(ref deepCollecting, 1) != 0) throw new InvalidOperationException("BUSY");
         try
         {
-            var original = PlayHistory171.Last(LauncherRoot);
-            var channel = trustedDiagnosticChannel171?.DeepClone();
-            string? gamePin = trustedDiagnosticGame171;
-            var result = await Task.Run(() => DeepStartup171.Capture(LauncherRoot, Client, original,
-                channel, gamePin, true, 5000, trustedDiagnosticLauncher171?.DeepClone() as JsonObject));
+            var original = PlayHistory.Last(LauncherRoot);
+            var channel = trustedDiagnosticChannel?.DeepClone();
+            string? gamePin = trustedDiagnosticGame;
+            var result = await Task.Run(() => DeepStartup.Capture(LauncherRoot, Client, original,
+                channel, gamePin, true, 5000, trustedDiagnosticLauncher?.DeepClone() as JsonObject));
             result.Summary["collector_version"] = Config["version"]?.DeepClone();
             // Only the sanitized form of the last attempt is placed in the shared summary.
-            result.Summary["original_attempt"] = PlayHistory171.Sanitize(original);
+            result.Summary["original_attempt"] = PlayHistory.Sanitize(original);
             if (result.Folder is not null)
                 File.WriteAllText(Trust.Safe(result.Folder, "summary.json"),
                     result.Summary.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             return result;
         }
-        finally { Volatile.Write(ref deepCollecting171, 0); }
+        finally { Volatile.Write(ref deepCollecting, 0); }
     }
 
-    internal async Task<string> AdvancedPlayReport171()
+    internal async Task<string> AdvancedPlayReport()
     {
-        if (Busy || DeepBusy171 || Interlocked.Exchange(ref advancedCollecting171, 1) != 0)
+        if (Busy || DeepBusy || Interlocked.Exchange(ref advancedCollecting, 1) != 0)
             throw new InvalidOperationException("BUSY");
         try
         {
-            var original = PlayHistory171.Last(LauncherRoot);
-            var channel = trustedDiagnosticChannel171?.DeepClone();
-            string? gamePin = trustedDiagnosticGame171;
-            var result = await Task.Run(() => AdvancedStartup171.Capture(Client, original, channel, gamePin,
-                null, null, trustedDiagnosticLauncher171?.DeepClone() as JsonObject));
-            AdvancedStartup171.Save(LauncherRoot, result);
-            return AdvancedStartup171.Share(result);
+            var original = PlayHistory.Last(LauncherRoot);
+            var channel = trustedDiagnosticChannel?.DeepClone();
+            string? gamePin = trustedDiagnosticGame;
+            var result = await Task.Run(() => AdvancedStartup.Capture(Client, original, channel, gamePin,
+                null, null, trustedDiagnosticLauncher?.DeepClone() as JsonObject));
+            AdvancedStartup.Save(LauncherRoot, result);
+            return AdvancedStartup.Share(result);
         }
-        finally { Volatile.Write(ref advancedCollecting171, 0); }
+        finally { Volatile.Write(ref advancedCollecting, 0); }
     }
 
-    internal string LastPlayReport171()
-        => PlayHistory171.ShareLast(LauncherRoot);
+    internal string LastPlayReport()
+        => PlayHistory.ShareLast(LauncherRoot);
 
     public void Dispose()
     {
@@ -387,7 +387,7 @@ public sealed class Engine : IDisposable
     }
 
     private async Task<JsonNode> Worker(string root, string action, byte[] channel,
-        JsonNode gameManifest, bool readOnly172 = false, string? attempt171 = null)
+        JsonNode gameManifest, bool readOnly = false, string? attemptId = null)
     {
         string python = Trust.Safe(root, "runtime/python.exe");
         var startInfo = new ProcessStartInfo(python)
@@ -416,8 +416,8 @@ public sealed class Engine : IDisposable
         {
             ["action"] = action,
             ["channel"] = Convert.ToBase64String(channel),
-            ["read_only"] = readOnly172,
-            ["attempt_id"] = attempt171
+            ["read_only"] = readOnly,
+            ["attempt_id"] = attemptId
         };
         await worker.StandardInput.WriteLineAsync(request.ToJsonString());
         // Input is closed after the single request line, so the worker sees end of input.
@@ -437,8 +437,8 @@ public sealed class Engine : IDisposable
                 case "phase": Progress?.Invoke((string?)message["phase"] == "launch" ? "正在驗證啟動檔並啟動遊戲…" : "檔案或準備狀態已變更，正在重新檢查…", true); break;
                 case "progress": Progress?.Invoke(VerificationProgress(message), true); break;
                 case "launch171":
-                    if (attempt171 is not null && PlayHistory171.Spawned(LauncherRoot, attempt171, message["identity"]))
-                        PlayHistory171.SpawnObserver(LauncherRoot, attempt171);
+                    if (attemptId is not null && PlayHistory.Spawned(LauncherRoot, attemptId, message["identity"]))
+                        PlayHistory.SpawnObserver(LauncherRoot, attemptId);
                     break;
                 case "result": result = message["result"]!.DeepClone(); break;
                 case "error": failureMessage = (string?)message["message"]; failureKind = (string?)message["kind"];
@@ -476,7 +476,7 @@ public sealed class Engine : IDisposable
 
     public void Settings()
     {
-        if (Busy || DeepBusy171) throw new InvalidOperationException("BUSY");
+        if (Busy || DeepBusy) throw new InvalidOperationException("BUSY");
         string exe = Trust.Safe(Client, "opensetup.exe");
         // The settings tool is hashed in full against the configured pin every time, right before
         // it starts.

@@ -504,7 +504,7 @@ public static partial class LauncherUpdate
 		var identity=Trust.Hex(Encoding.UTF8.GetBytes((root+Path.DirectorySeparatorChar).ToUpperInvariant()));
 		using var mutex=new Mutex(true,@"Local\ZENNEVIK.Launcher."+identity,out var owned);
 		if(!owned)throw new IOException("BUSY");
-		using var lockStream=RootFallback133.Guard(root);RefuseGame();
+		using var lockStream=RootFallback.Guard(root);RefuseGame();
 		// Falls back to the legacy name only when no branded launcher exists.
 		var entry=File.Exists(Trust.Safe(root,BrandedEntry))?BrandedEntry:LegacyEntry;
 		// Recovery reloads the journal from the state file and recomputes the entry afterwards,

@@ -205,7 +205,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            Clipboard.SetText(await engine.CaptureReport171());
+            Clipboard.SetText(await engine.CaptureReport());
             MessageBox.Show(this,
                 "已複製版本、錯誤碼及處理階段，內容不含帳號或個人檔案路徑。請連同重現步驟及截圖傳給 ELREFEN RO 客服；請勿附上密碼。",
                 "問題回報");
@@ -221,7 +221,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            Clipboard.SetText(engine.LastPlayReport171());
+            Clipboard.SetText(engine.LastPlayReport());
             MessageBox.Show(this,
                 "已複製上次按「開始遊戲」的記錄，包含啟動時間、版本及有限程序／視窗觀察。沒有視窗不等於崩潰，請連同實際情況交給客服；請勿附上密碼。",
                 "回報上次遊戲啟動");
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         if (item is not null) item.IsEnabled = false;
         try
         {
-            Clipboard.SetText(await engine.AdvancedPlayReport171());
+            Clipboard.SetText(await engine.AdvancedPlayReport());
             MessageBox.Show(this,
                 "已複製進階診斷；沒有自動上傳。請交給客服並保留上次啟動記錄。無法取得的資料會標示未收集；等待狀態與沒有視窗都不等於已找出原因。",
                 "進階啟動診斷");
@@ -261,12 +261,12 @@ public partial class MainWindow : Window
     {
         // A previous capture may still be releasing memory; a second gate
         // would add unnecessary pressure while the user is already waiting.
-        if (engine.Busy || engine.DeepBusy171)
+        if (engine.Busy || engine.DeepBusy)
         {
             MessageBox.Show(this, "請等目前工作完成；不用再次開始遊戲。", "深度診斷");
             return;
         }
-        if (!DeepConsent171.Ask(this)) return;
+        if (!DeepConsent.Ask(this)) return;
         var item = sender as MenuItem;
         // Play is restored to its prior state rather than re-enabled, so a capture never unlocks
         // Play while the server is closed or an update is pending.
@@ -279,8 +279,8 @@ public partial class MainWindow : Window
             // Keeps the owner window in a local so the result dialog is shown against the same
             // window after the await.
             var window = this;
-            var result = await engine.DeepPlayReport171();
-            DeepConsent171.Show(window, result);
+            var result = await engine.DeepPlayReport();
+            DeepConsent.Show(window, result);
         }
         catch
         {
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
     {
         // The diagnostic release is checked first so its message wins when both jobs are active;
         // closing is cancelled in either case.
-        if (engine.DeepBusy171)
+        if (engine.DeepBusy)
         {
             e.Cancel = true;
             StateDetail.Text = "正在釋放診斷快照，請等待完成後再關閉。";

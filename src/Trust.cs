@@ -23,7 +23,7 @@ var full=Path.GetFullPath(Path.Combine(root,relative));if(!full.StartsWith(Path.
 for(var p=full;p.Length>=Path.GetFullPath(root).Length;p=Path.GetDirectoryName(p)!){if(File.Exists(p)||Directory.Exists(p))if((File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("PATH");if(p==Path.GetFullPath(root))break;}
 return full;}
 static string? PublicPath(Uri uri){var p=uri.AbsolutePath;if(uri.Host!="patch.example"||uri.Port!=443||p.Length>512||!System.Text.RegularExpressions.Regex.IsMatch(p,"\\A/launcher/[a-f0-9]{64}/(?:manifest\\.json|payload/(?:ELREFEN%20RO%20Launcher\\.exe|ZENNEVIK%20Launcher\\.exe|Game/\\.zennevik-launcher/(?:patcher-plan\\.json|(?:tools|runtime)/[A-Za-z0-9_.-]+)))\\z"))return null;return p.TrimStart('/');}
-internal sealed class DownloadFailure242(Uri uri,int attempts,long received,int? status,Exception inner):System.IO.IOException("DOWNLOAD_INTERRUPTED",inner){internal int Attempts=>attempts;internal long ReceivedBytes=>received;internal int? HttpStatus=>status;internal string? RequestPath=>PublicPath(uri);}
+internal sealed class DownloadFailure(Uri uri,int attempts,long received,int? status,Exception inner):System.IO.IOException("DOWNLOAD_INTERRUPTED",inner){internal int Attempts=>attempts;internal long ReceivedBytes=>received;internal int? HttpStatus=>status;internal string? RequestPath=>PublicPath(uri);}
 static bool Retryable(Exception error)=>error switch{OperationCanceledException=>true,HttpRequestException{StatusCode:{} code}=>code is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests or HttpStatusCode.InternalServerError or HttpStatusCode.BadGateway or HttpStatusCode.ServiceUnavailable or HttpStatusCode.GatewayTimeout,HttpRequestException h=>h.HttpRequestError is HttpRequestError.NameResolutionError or HttpRequestError.ConnectionError or HttpRequestError.HttpProtocolError or HttpRequestError.ResponseEnded,IOException=>error is not InvalidDataException,_=>false};
 public static async Task<byte[]> Get(HttpClient http,string url,int limit=65536,CancellationToken token=default,Action<string>? progress=null){
 var uri=new Uri(url);if(uri.Scheme!="https"||uri.UserInfo!=""||uri.Query!=""||uri.Fragment!="")throw new InvalidDataException("URL");
@@ -39,7 +39,7 @@ var buffer=new byte[64*1024];while(true){
 idle.CancelAfter(TimeSpan.FromSeconds(60));int n=await input.ReadAsync(buffer.AsMemory(),idle.Token);if(n==0)break;if(output.Length+n>limit)throw new InvalidDataException("SIZE");output.Write(buffer,0,n);received=output.Length;}
 if(response.Content.Headers.ContentLength is long d&&d!=output.Length)throw new IOException("DOWNLOAD");
 return output.ToArray();
-}catch(Exception x)when(!token.IsCancellationRequested&&Retryable(x)){if(attempt==attempts)throw new DownloadFailure242(uri,attempt,received,status,x);}
+}catch(Exception x)when(!token.IsCancellationRequested&&Retryable(x)){if(attempt==attempts)throw new DownloadFailure(uri,attempt,received,status,x);}
 // Waits 500 ms after the first failure and 1000 ms after the second; the third failure throws
 // instead.
 progress?.Invoke($"下載暫時中斷，正在自動重試（{attempt}/{attempts-1}）…");await Task.Delay(TimeSpan.FromMilliseconds(500*attempt),token);}}

@@ -28,17 +28,17 @@ public class DeepStartupTests
     {
         string root = Directory.CreateTempSubdirectory().FullName;
         var attempt = Attempt();
-        Assert.True(AdvancedStartup171.Trusted(PlayHistory171.Sanitize(attempt), Channel("2.0.0"), Pin, Launcher()));
+        Assert.True(AdvancedStartup.Trusted(PlayHistory.Sanitize(attempt), Channel("2.0.0"), Pin, Launcher()));
         // Opening the process would call Win32 here and throw; both cases return before that.
         foreach (var (consented, channel, reason) in new[] { (false, Channel("2.0.0"), "consent_not_given"), (true, Channel("9.9.9"), "attempt_not_bound_to_verified_release") })
         {
-            var result = DeepStartup171.Capture(root, root, attempt, channel, Pin, consented, 1, Launcher());
+            var result = DeepStartup.Capture(root, root, attempt, channel, Pin, consented, 1, Launcher());
             Assert.Equal("not_collected", (string?)result.Summary["status"]);
             Assert.Equal(reason, (string?)result.Summary["reason"]);
             Assert.Equal((string?)attempt["attempt_id"], (string?)result.Summary["attempt_id"]);
             Assert.Null(result.Summary["last_attempt"]);
             Assert.Null(result.Folder);
-            Assert.Contains("\"status\": \"not_collected\"", DeepStartup171.Share(result.Summary));
+            Assert.Contains("\"status\": \"not_collected\"", DeepStartup.Share(result.Summary));
         }
         Assert.Empty(Directory.EnumerateFileSystemEntries(root));
     }
@@ -48,7 +48,7 @@ public class DeepStartupTests
     {
         string client = Directory.CreateTempSubdirectory().FullName;
         using (var game = File.Create(Path.Combine(client, "ELREFEN RO.exe"))) game.SetLength(64 * 1048576L + 1);
-        var result = await AdvancedStartup171.Capture(client, Attempt(), Channel("2.0.0"), Pin,
+        var result = await AdvancedStartup.Capture(client, Attempt(), Channel("2.0.0"), Pin,
             (string _, int _, long _, out string status, out int? error) => { status = "matched"; error = null; return new(Process.GetCurrentProcess(), new SafeProcessHandle()); },
             () => Task.FromResult(new JsonObject { ["status"] = "read" }), Launcher());
         Assert.Equal("not_collected", (string?)result["status"]);

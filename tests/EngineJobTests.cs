@@ -59,7 +59,7 @@ public class EngineJobTests(PatchServer server)
         Assert.Contains((string?)result["status"], new[] { "up_to_date", "committed" });
         int pid = (int)result["process_id"]!;
         Assert.True(pid > 0);
-        string shared = engine.LastPlayReport171();
+        string shared = engine.LastPlayReport();
         var last = JsonNode.Parse(shared[shared.IndexOf('{')..])!;
         Assert.Equal(pid, (int?)last["pid"]);
         Assert.Equal("spawn_reported", (string?)last["status"]);
@@ -88,7 +88,7 @@ public class EngineJobTests(PatchServer server)
         Assert.Equal("L301", Diagnostics.Code(Fails(engine, "update")));
         Assert.Equal("game 2.0.0\n", File.ReadAllText(Path.Combine(install, "data", "version.txt")));
         // The problem report carries the failed run's code.
-        string report = await engine.CaptureReport171();
+        string report = await engine.CaptureReport();
         Assert.Equal("L301", (string?)JsonNode.Parse(report[report.IndexOf('{')..])!["code"]);
         // A file under tools/ that the bundled plan does not list fails the bootstrap check.
         File.WriteAllText(Path.Combine(install, ".zennevik-launcher", "tools", "extra.py"), "");
@@ -135,14 +135,14 @@ public class EngineJobTests(PatchServer server)
     {
         string install = PatchServer.Install();
         using var engine = PatchServer.Engine(install);
-        string advanced = await engine.AdvancedPlayReport171();
+        string advanced = await engine.AdvancedPlayReport();
         Assert.Contains("\"reason\": \"attempt_not_bound_to_verified_release\"", advanced);
         Assert.True(File.Exists(Path.Combine(install, ".zennevik-launcher", "diagnostics", "advanced171", "latest.json")));
-        var deep = await engine.DeepPlayReport171();
+        var deep = await engine.DeepPlayReport();
         Assert.Equal("not_collected", (string?)deep.Summary["status"]);
         Assert.Equal("attempt_not_bound_to_verified_release", (string?)deep.Summary["reason"]);
         Assert.Equal("1.0.0", (string?)deep.Summary["collector_version"]);
         Assert.Null(deep.Folder);
-        Assert.False(engine.DeepBusy171);
+        Assert.False(engine.DeepBusy);
     }
 }

@@ -26,7 +26,7 @@ public class ErrorCodeTests
             (new InvalidDataException("MAINTENANCE"), "L401", "伺服器維護中"),
             (new HttpRequestException("refused"), "L501", "暫時無法連接更新服務"),
             (new TaskCanceledException(), "L502", "連接更新服務逾時"),
-            (new Trust.DownloadFailure242(new Uri("https://localhost/x"), 3, 10, 503, new IOException()), "L503", "下載途中連線中斷"),
+            (new Trust.DownloadFailure(new Uri("https://localhost/x"), 3, 10, 503, new IOException()), "L503", "下載途中連線中斷"),
             (new InvalidOperationException("other"), "L900", "未能完成檢查或更新"),
         ];
         foreach (var (error, code, text) in cases)

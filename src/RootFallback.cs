@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace ZENNEVIK.Launcher;
 
-internal static class RootFallback133
+internal static class RootFallback
 {
     internal const string Name = "GGEZRO（更新失敗時使用）.exe";
     internal const string Sha256 = "eb0d6621eb4b171de0469a2bb481a84e3b7b334e1c207682b9bd78a9c0b71e55";

@@ -10,7 +10,7 @@ namespace ZENNEVIK.Launcher;
 /// <summary>Single bounded durable play story/last-attempt record.
 /// Only the exact observer-switch child is allowed to wait after the parent returns.</summary>
 [ExcludeFromCodeCoverage]
-internal static class PlayHistory171
+internal static class PlayHistory
 {
     /// <summary>
     /// The hidden child is started with this switch followed by the attempt id; a different
@@ -207,8 +207,8 @@ internal static class PlayHistory171
             int? pid = (int?)witness["pid"]; long? creation = (long?)witness["creation_filetime"];
             if (pid is not { } p || creation is not { } c)
             { Update(root, id!, r => r["status"] = r["early_exit_code"] != null ? "early_exit" : "identity_unconfirmed"); return; }
-            using StartupObservation171.PinnedAttempt? target =
-                StartupObservation171.OpenAttempt(client, p, c, out string reason);
+            using StartupObservation.PinnedAttempt? target =
+                StartupObservation.OpenAttempt(client, p, c, out string reason);
             if (target == null) { Update(root, id!, r => { r["identity"] = reason; r["status"] = r["early_exit_code"] != null ? "early_exit" : "identity_unconfirmed"; }); return; }
             // Samples are taken about 0, 0.5, 2, 5 and 8 seconds after the observation starts, and
             // also as soon as the game exits.

@@ -19,7 +19,7 @@ namespace ZENNEVIK.Launcher;
 /// Builds the manual startup diagnostic: binds the attempt to a verified release, samples the
 /// process, and collects matching crash or hang events.
 /// </summary>
-internal static class AdvancedStartup171 {
+internal static class AdvancedStartup {
     private static readonly object eventGate = new();
     /// <summary>
     /// Holds the last event log query so a slow query is never overlapped by a second one; read and
@@ -277,10 +277,10 @@ internal static class AdvancedStartup171 {
         catch (Exception error) { return Unavailable(error, "event_task_wait"); }
     }
 
-    internal delegate StartupObservation171.PinnedAttempt OpenTarget(string client, int pid, long creation, out string status, out int? error);
+    internal delegate StartupObservation.PinnedAttempt OpenTarget(string client, int pid, long creation, out string status, out int? error);
 
     internal static async Task<JsonObject> Capture(string client, JsonObject original, JsonNode trustedChannel, string gamePin, OpenTarget? openTarget = null, Func<Task<JsonObject>>? eventReader = null, JsonObject? trustedLauncher = null) {
-        var attempt = PlayHistory171.Sanitize(original);
+        var attempt = PlayHistory.Sanitize(original);
         var result = new JsonObject {
             ["schema"] = 1, ["kind"] = "manual_startup171", ["diagnostic_id"] = Guid.NewGuid().ToString("N"), ["utc"] = DateTimeOffset.UtcNow.ToString("O"),
             ["root_cause"] = "unknown", ["gameplay_verified"] = false, ["status"] = "not_collected",
@@ -299,7 +299,7 @@ internal static class AdvancedStartup171 {
         // below awaits it.
         var eventTask = eventReader is not null ? eventReader() : Events(client, pid, creation);
         try {
-            using var target = (openTarget ?? StartupObservation171.OpenExactAttempt)(client, pid, creation, out var openStatus, out var openError);
+            using var target = (openTarget ?? StartupObservation.OpenExactAttempt)(client, pid, creation, out var openStatus, out var openError);
             result["status"] = openStatus; result["winerror"] = openError;
             if (target is not null) {
                 var exe = Trust.Safe(client, "ELREFEN RO.exe");
@@ -314,7 +314,7 @@ internal static class AdvancedStartup171 {
                 if (!target.Exited)
                     await Task.Delay(500).ConfigureAwait(false);
                 var second = target.Sample(); samples.Add(second);
-                result["samples"] = PlayHistory171.Sanitize(new JsonObject { ["samples"] = samples })["samples"]!.DeepClone();
+                result["samples"] = PlayHistory.Sanitize(new JsonObject { ["samples"] = samples })["samples"]!.DeepClone();
                 // A falling CPU total is clamped to zero rather than reported as negative.
                 if (first["cpu_total_ms"] is JsonValue a && a.TryGetValue<double>(out var firstMs) && second["cpu_total_ms"] is JsonValue b && b.TryGetValue<double>(out var secondMs)) result["cpu_delta_ms"] = Math.Max(0, secondMs - firstMs);
                 result["status"] = Classification(second); result["threads"] = target.Threads();

@@ -6,7 +6,7 @@ namespace ZENNEVIK.Launcher;
 
 /// <summary>Read-only start boundary; every unsafe case is neutral rather than a mutation.</summary>
 [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-internal static class ReadOnlyGame172
+internal static class ReadOnlyGame
 {
     internal const string NeedsUpdate = "Close all matching game EXE processes: second launch requires an unchanged verified installation";
     internal static void RefuseWrite() => throw new IOException(NeedsUpdate);

@@ -11,7 +11,7 @@ namespace ZENNEVIK.Launcher;
 /// Builds the deep startup diagnostic: after consent, and only for an attempt bound to a verified
 /// release, writes up to two minimal dumps of that exact game process to a local folder.
 /// </summary>
-internal static class DeepStartup171
+internal static class DeepStartup
 {
     internal sealed record Result(JsonObject Summary, string? Folder);
 
@@ -23,7 +23,7 @@ internal static class DeepStartup171
 
     internal static Result Capture(string launcherRoot, string client, JsonObject original, JsonNode? trustedChannel, string? gamePin, bool consented, int intervalMs, JsonObject? trustedLauncher)
     {
-        var attempt = PlayHistory171.Sanitize(original);
+        var attempt = PlayHistory.Sanitize(original);
         var summary = new JsonObject
         {
             ["schema"] = 1, ["kind"] = "deep_startup171", ["diagnostic_id"] = Guid.NewGuid().ToString("N"), ["utc"] = DateTimeOffset.UtcNow.ToString("O"),
@@ -31,7 +31,7 @@ internal static class DeepStartup171
         };
         // Nothing is opened or written without consent or for an attempt that no verified
         // release vouches for; only the attempt id is echoed.
-        if (!consented || !AdvancedStartup171.Trusted(attempt, trustedChannel!, gamePin!, trustedLauncher))
+        if (!consented || !AdvancedStartup.Trusted(attempt, trustedChannel!, gamePin!, trustedLauncher))
         {
             summary["reason"] = consented ? "attempt_not_bound_to_verified_release" : "consent_not_given";
             summary["attempt_id"] = attempt["attempt_id"]?.DeepClone();
@@ -43,7 +43,7 @@ internal static class DeepStartup171
         var dumps = new JsonArray();
         try
         {
-            using var target = StartupObservation171.OpenExactAttempt(client, pid, creation, out var openStatus, out var openError, PROCESS_QUERY_INFORMATION | PROCESS_VM_READ | SYNCHRONIZE);
+            using var target = StartupObservation.OpenExactAttempt(client, pid, creation, out var openStatus, out var openError, PROCESS_QUERY_INFORMATION | PROCESS_VM_READ | SYNCHRONIZE);
             summary["status"] = openStatus; summary["winerror"] = openError;
             if (target is null) return new Result(summary, null);
             var exe = Trust.Safe(client, "ELREFEN RO.exe");

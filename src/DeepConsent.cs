@@ -9,7 +9,7 @@ using System.Windows.Controls;
 namespace ZENNEVIK.Launcher;
 
 // Consent and result dialogs for the deep startup diagnosis.
-static class DeepConsent171
+static class DeepConsent
 {
     /// <summary>
     /// The size is clamped to the work area minus a 32 px margin, so the dialog fits on small
@@ -38,7 +38,7 @@ static class DeepConsent171
         // A closed or cancelled dialog returns false, which counts as no consent.
         return dialog.ShowDialog() == true;
     }
-    internal static void Show(Window owner, DeepStartup171.Result result)
+    internal static void Show(Window owner, DeepStartup.Result result)
     {
         var content = new StackPanel { Margin = new Thickness(24) };
         // An unknown or missing status falls through to the generic incomplete message.
@@ -53,7 +53,7 @@ static class DeepConsent171
         var copy = new Button { Content = "複製安全摘要", Padding = new Thickness(14, 9, 14, 9), Margin = new Thickness(0, 0, 0, 10) };
         // Only the summary is copied, never the .dmp files. A clipboard failure is reported on the
         // button instead of throwing.
-        copy.Click += (_, _) => { try { System.Windows.Clipboard.SetText(DeepStartup171.Share(result.Summary)); copy.Content = "已複製安全摘要"; } catch { copy.Content = "剪貼簿暫時無法使用，請稍後再試"; } };
+        copy.Click += (_, _) => { try { System.Windows.Clipboard.SetText(DeepStartup.Share(result.Summary)); copy.Content = "已複製安全摘要"; } catch { copy.Content = "剪貼簿暫時無法使用，請稍後再試"; } };
         content.Children.Add(copy);
         // The folder button is shown only when the result names a folder.
         if (result.Folder != null)

@@ -6,7 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 
 namespace ZENNEVIK.Launcher;
-internal static class StartupObservation171
+internal static class StartupObservation
 {
     /// <summary>
     /// Holds the process id and the handle that was used to confirm its identity. Keeping that
