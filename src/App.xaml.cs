@@ -15,7 +15,7 @@ public partial class App : System.Windows.Application
     {
         base.OnStartup(e);
         // Keep diagnosis away from the single-launcher mutex and from an observed game process.
-        if (e.Args.Length == 2 && e.Args[0] == "--observe-startup171")
+        if (e.Args.Length == 2 && e.Args[0] == PlayHistory.ObserverSwitch)
         {
             try
             {

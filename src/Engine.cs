@@ -190,7 +190,7 @@ public sealed class Engine : IDisposable
             // While the game is running nothing may be written, so an unseen manifest cannot be
             // cached. A second launch is allowed only against an already verified installation.
             if (readOnly && !File.Exists(cache))
-                throw new IOException("Close all matching game EXE processes: second launch requires an unchanged verified installation");
+                throw new IOException(ReadOnlyGame.NeedsUpdate);
             // The cache is written only after the hash and compatibility checks pass, so only
             // accepted manifests are ever stored.
             if (!File.Exists(cache))

@@ -44,12 +44,12 @@ internal static class ReadOnlyGame
             if (!File.Exists(Trust.Safe(client, path))) throw new IOException(NeedsUpdate);
         if (LauncherUpdate.Layout(config) == "game-subdir")
         {
-            string helper = Trust.Safe(install, "GGEZRO（更新失敗時使用）.exe");
+            string helper = Trust.Safe(install, RootFallback.Name);
             // The size is compared first, so the hash is computed only for a file of the expected
             // length.
-            if (!File.Exists(helper) || new FileInfo(helper).Length != 62464) throw new IOException(NeedsUpdate);
+            if (!File.Exists(helper) || new FileInfo(helper).Length != RootFallback.Size) throw new IOException(NeedsUpdate);
             using FileStream stream = File.OpenRead(helper);
-            if (Convert.ToHexStringLower(SHA256.HashData(stream)) != "eb0d6621eb4b171de0469a2bb481a84e3b7b334e1c207682b9bd78a9c0b71e55") throw new IOException(NeedsUpdate);
+            if (Convert.ToHexStringLower(SHA256.HashData(stream)) != RootFallback.Sha256) throw new IOException(NeedsUpdate);
         }
     }
     internal static void SameLauncher(JsonNode channel, JsonNode config)
