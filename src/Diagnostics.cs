@@ -232,8 +232,8 @@ internal static class Diagnostics
                     string local = error + "\n" + (error as WorkerFailure)?.LocalDetail;
                     // Path redaction ignores case, matching Windows paths. Empty values are
                     // skipped because replacing an empty string throws.
-                    foreach (string private_ in new[] { launcher, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) })
-                        if (!string.IsNullOrEmpty(private_)) local = local.Replace(private_, "<local>", StringComparison.OrdinalIgnoreCase);
+                    foreach (string privatePath in new[] { launcher, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) })
+                        if (!string.IsNullOrEmpty(privatePath)) local = local.Replace(privatePath, "<local>", StringComparison.OrdinalIgnoreCase);
                     local = Regex.Replace(local, @"https?://[^\s<>""']+", "<redacted-url>", RegexOptions.IgnoreCase);
                     // Keeps the key name but removes its value, e.g. "token: abc" becomes
                     // "token=<redacted>".

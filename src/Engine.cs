@@ -86,7 +86,7 @@ public sealed class Engine : IDisposable
         // finally block drops the bootstrap.
         Busy = true; CanPlay = false;
         string stage = "preflight";
-        JsonNode? plan = null;
+        JsonNode? parsedChannel = null;
         try
         {
             if (readOnly) ReadOnlyGame.NoPendingWrites(LauncherRoot, Client, Config);
@@ -123,7 +123,7 @@ public sealed class Engine : IDisposable
             stage = "signature";
             byte[] signature = await signatures.Get(http, channelUrl, channel, (string)Config["public_key"]!, (string)Config["key_id"]!);
             JsonNode releases = JsonNode.Parse((ReadOnlySpan<byte>)channel)!;
-            plan = releases;
+            parsedChannel = releases;
             JsonNode releasePlan = JsonNode.Parse((ReadOnlySpan<byte>)File.ReadAllBytes(Trust.Safe(root, "patcher-plan.json")))!;
             int? sequence = (int?)releases["sequence"];
             // Only schema 1 is accepted. A missing sequence is treated as a downgrade, and the
@@ -284,9 +284,9 @@ public sealed class Engine : IDisposable
         }
         catch (Exception error)
         {
-            // plan is null when the run fails before the channel is parsed, so Create receives a
-            // null release list at early stages.
-            var diagnostic = Diagnostics.Create(action, stage, Config, plan!, error);
+            // parsedChannel is null when the run fails before the channel is parsed, so Create
+            // receives a null release list at early stages.
+            var diagnostic = Diagnostics.Create(action, stage, Config, parsedChannel!, error);
             if (attemptId is not null)
             {
                 diagnostic["attempt_id"] = attemptId;

@@ -300,8 +300,8 @@ public static partial class LauncherUpdate
 		if(legacyHash is not null
 			&&!retired.Contains(legacyHash))
 			throw new IOException("Legacy launcher changed; keep the original installation and contact support");
-		var junction=Trust.Safe(root,".zennevik-launcher/self/transactions/"+id);
-		Directory.CreateDirectory(junction);
+		var transaction=Trust.Safe(root,".zennevik-launcher/self/transactions/"+id);
+		Directory.CreateDirectory(transaction);
 		var entries=new JsonArray();
 		progress("正在下載啟動器更新…");
 		foreach(var row in files)
@@ -313,14 +313,14 @@ public static partial class LauncherUpdate
 			if(before==expected)continue;
 			var bytes=await Trust.Get(http,baseUrl.TrimEnd('/')+"/payload/"+string.Join('/',name.Split('/').Select(Uri.EscapeDataString)),(int)row["size"]!,CancellationToken.None,progress);
 			if(bytes.Length!=(long)row["size"]!||Trust.Hex(bytes)!=expected)throw new IOException("Downloaded checksum mismatch");
-			var staged=Trust.Safe(junction,"staged/"+name);
+			var staged=Trust.Safe(transaction,"staged/"+name);
 			Directory.CreateDirectory(Path.GetDirectoryName(staged)!);
 			await File.WriteAllBytesAsync(staged,bytes);
 			entries.Add(new JsonObject{["path"]=name,["before"]=before,["after"]=expected});
 		}
 		if(legacyHash is not null)
 			entries.Add(new JsonObject{["path"]=LegacyEntry,["before"]=legacyHash,["after"]=null});
-		Write(Trust.Safe(junction,"prepared.json"),new JsonObject{["status"]="prepared",["transaction"]=id,["files"]=entries,["channel"]=Convert.ToBase64String(channelRaw),["signature"]=Convert.ToBase64String(sidecar),["manifest"]=Convert.ToBase64String(manifestRaw)});
+		Write(Trust.Safe(transaction,"prepared.json"),new JsonObject{["status"]="prepared",["transaction"]=id,["files"]=entries,["channel"]=Convert.ToBase64String(channelRaw),["signature"]=Convert.ToBase64String(sidecar),["manifest"]=Convert.ToBase64String(manifestRaw)});
 		return id;
 	}
 	public static void StartHelper(string root,string mode,string transaction="")
@@ -393,12 +393,12 @@ public static partial class LauncherUpdate
 	/// </summary>
 	static JsonNode Authenticate(string root,JsonNode journal)
 	{
-		var channel=new Engine(root).Config;
+		var config=new Engine(root).Config;
 		var channelBytes=Convert.FromBase64String((string?)journal["channel"]!);
 		var signature=Convert.FromBase64String((string?)journal["signature"]!);
-		Trust.Verify(channelBytes,signature,(string)channel["public_key"]!,(string)channel["key_id"]!);
+		Trust.Verify(channelBytes,signature,(string)config["public_key"]!,(string)config["key_id"]!);
 		var manifestBytes=Convert.FromBase64String((string?)journal["manifest"]!);
-		var layout=Layout(channel);
+		var layout=Layout(config);
 		var channelNode=JsonNode.Parse(channelBytes)!;
 		var pin=Trust.Hex(manifestBytes);
 		var release=JournalRelease(channelNode,layout,pin);

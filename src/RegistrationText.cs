@@ -13,7 +13,7 @@ internal static class RegistrationText
     /// ApplyIfRequired skips the first entry, so the order matters and the notes file must stay
     /// first.
     /// </summary>
-    static readonly (string, string)[] Files =
+    static readonly (string Path, string Resource)[] Files =
     {
         ("安裝說明.txt","registration-text.notes"),
         ("Game/README-EP19.txt","registration-text.readme"),
@@ -70,13 +70,13 @@ internal static class RegistrationText
         {
             // Single throws when the manifest lists a path zero times or more than once, so
             // duplicate rows are rejected rather than resolved.
-            var record = manifest["files"]!.AsArray().Single(row => (string)row!["path"] == file.Item1)!;
-            byte[] data = Resource(file.Item2);
+            var record = manifest["files"]!.AsArray().Single(row => (string)row!["path"] == file.Path)!;
+            byte[] data = Resource(file.Resource);
             // Both hash and size must match the manifest record. A record without a size yields
             // null and so never matches.
             if (Trust.Hex(data) != (string)record["sha256"] || data.Length != (int?)record["size"])
                 throw new InvalidDataException("REGISTRATION_TEXT_RESOURCE");
-            Store("payload/" + file.Item1, data);
+            Store("payload/" + file.Path, data);
         }
         return (root, pin, manifest);
     }
@@ -149,12 +149,12 @@ internal static class RegistrationText
         // returns silently without running the updater.
         foreach (var file in Files.Skip(1))
         {
-            var record = package.Document["files"]!.AsArray().Single(row => (string)row!["path"] == file.Item1)!;
+            var record = package.Document["files"]!.AsArray().Single(row => (string)row!["path"] == file.Path)!;
             // Strips "Game/" so "Game/data/msgstringtable.csv" is looked up as
             // "data/msgstringtable.csv".
-            string current = (string)requires?[file.Item1["Game/".Length..]];
+            string current = (string)requires?[file.Path["Game/".Length..]];
             if (current != (string)record["sha256"]
-                && (file.Item1 != "Game/data/msgstringtable.csv"
+                && (file.Path != "Game/data/msgstringtable.csv"
                     || !PurchaseCsvCompatible(config, signedGameManifest, (string)record["sha256"])))
                 return;
         }
