@@ -122,9 +122,9 @@ public sealed class Engine : IDisposable
             string origin = new Uri(channelUrl).GetLeftPart(UriPartial.Authority);
             stage = "signature";
             byte[] signature = await signatures.Get(http, channelUrl, channel, (string)Config["public_key"]!, (string)Config["key_id"]!);
-            JsonNode releases = JsonNode.Parse((ReadOnlySpan<byte>)channel)!;
+            JsonNode releases = JsonNode.Parse(channel)!;
             parsedChannel = releases;
-            JsonNode releasePlan = JsonNode.Parse((ReadOnlySpan<byte>)File.ReadAllBytes(Trust.Safe(root, "patcher-plan.json")))!;
+            JsonNode releasePlan = JsonNode.Parse(File.ReadAllBytes(Trust.Safe(root, "patcher-plan.json")))!;
             int? sequence = (int?)releases["sequence"];
             // Only schema 1 is accepted. A missing sequence is treated as a downgrade, and the
             // bundled plan's minimum_sequence sets the floor even on a first run with no pin file.
@@ -134,7 +134,7 @@ public sealed class Engine : IDisposable
             string channelPin = Trust.Safe(Client, ".zennevik-update/player-channel.json");
             if (File.Exists(channelPin))
             {
-                JsonNode last = JsonNode.Parse((ReadOnlySpan<byte>)File.ReadAllBytes(channelPin))!;
+                JsonNode last = JsonNode.Parse(File.ReadAllBytes(channelPin))!;
                 bool previousAllowed = ChannelMigration.PreviousAllowed(
                     Config, releasePlan, (string?)last["channel_url"]);
                 // Refuses when the URL changed without a permitted migration, when the sequence
@@ -179,7 +179,7 @@ public sealed class Engine : IDisposable
                     text => Progress?.Invoke(text, true), action))
                 return new JsonObject { ["status"] = "launcher_restart", ["version"] = Config["version"]!.DeepClone() };
             stage = "manifest";
-            JsonNode gameManifest = JsonNode.Parse((ReadOnlySpan<byte>)bytes)!;
+            JsonNode gameManifest = JsonNode.Parse(bytes)!;
             // The version must match the signed release, the profile must match the bundled plan,
             // and every key in the plan's compatibility object must deep-equal the manifest's pair
             // entry. A missing pair entry only matches a null value.
@@ -220,9 +220,6 @@ public sealed class Engine : IDisposable
             stage = "registration";
             if (!readOnly) await RegistrationText.ApplyIfRequired(LauncherRoot, Config, gameManifest);
             Progress?.Invoke(action == "repair" ? "正在檢查及修復遊戲檔案…" : "正在檢查遊戲及準備更新…", true);
-            // This stage value is replaced at once by game_runtime, so it never reaches a
-            // diagnostic.
-            stage = action == "play" ? "launch" : "game_update";
             // The stage is set just before the runtime check, so a runtime failure is reported as
             // game_runtime.
             stage = "game_runtime";

@@ -276,11 +276,8 @@ public partial class MainWindow : Window
         StateDetail.Text = "正在儲存本機診斷快照，請稍候；不會上傳或重啟遊戲。";
         try
         {
-            // Keeps the owner window in a local so the result dialog is shown against the same
-            // window after the await.
-            var window = this;
             var result = await engine.DeepPlayReport();
-            DeepConsent.Show(window, result);
+            DeepConsent.Show(this, result);
         }
         catch
         {
