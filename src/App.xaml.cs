@@ -19,7 +19,7 @@ public partial class App : System.Windows.Application
         {
             try
             {
-                using var st = typeof(App).Assembly.GetManifestResourceStream("launcher-config.json"); var config = System.Text.Json.Nodes.JsonNode.Parse(st!)!;
+                using var resource = typeof(App).Assembly.GetManifestResourceStream("launcher-config.json"); var config = System.Text.Json.Nodes.JsonNode.Parse(resource!)!;
                 var launcher = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
                 // In the "game-subdir" layout the game lives under a Game folder beside the
                 // launcher. In any other layout it lives in the launcher folder itself.
